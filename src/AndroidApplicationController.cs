@@ -35,7 +35,7 @@ namespace Pram.Platform.Android
             }
 
             var shadowFiles = new ShadowFiles(gradleProjectPath,
-                ForceCopyNonLibraries: deploymentSchemeHint == DeploymentSchemeHint.DeployGradle ||
+                forceDisable: deploymentSchemeHint == DeploymentSchemeHint.DeployGradle ||
                                        !DeviceSupportsShadowFiles);
 
             // The marker's content is the internal shadow files path, so changing that path
@@ -83,7 +83,7 @@ namespace Pram.Platform.Android
                 var project = new AndroidGradleProject(gradleProjectCopy);
                 // With DeployGradle the build is handed to Gradle and the stat files and shadow
                 // files are left untouched.
-                project.Install(Device, ApplicationId, skipInstallation: true);
+                project.Install(Device, ApplicationId, release: true);
                 return true;
             }
 
@@ -103,7 +103,7 @@ namespace Pram.Platform.Android
                 Log.Line("APK out of sync", LogLevel.Information);
                 Log.Line("Build and deploy Gradle project", LogLevel.Information);
                 var project = new AndroidGradleProject(gradleProjectCopy);
-                project.Install(Device, ApplicationId, skipInstallation: false);
+                project.Install(Device, ApplicationId, release: false);
             }
 
             if (shadowFiles.Enabled)
@@ -386,11 +386,11 @@ namespace Pram.Platform.Android
         {
             // Every directory is optional, so an application that never wrote to one still gives a
             // partial pull instead of an error.
-            Device.PullFileOrDirectory(DeviceApplication.PackageFilesDirInternal, hostTargetDirectory.Combine("Internal/files"), failIfPathNotPresentOnDevice: false);
-            Device.PullFileOrDirectory(DeviceApplication.PackageFilesDirExternal, hostTargetDirectory.Combine("External/files"), failIfPathNotPresentOnDevice: false);
+            Device.PullFileOrDirectory(DeviceApplication.PackageFilesDirInternal, hostTargetDirectory.Combine("Internal/files"), throwOnFailure: false);
+            Device.PullFileOrDirectory(DeviceApplication.PackageFilesDirExternal, hostTargetDirectory.Combine("External/files"), throwOnFailure: false);
 
-            Device.PullFileOrDirectory(DeviceApplication.PackageCacheDirInternal, hostTargetDirectory.Combine("Internal/cache"), failIfPathNotPresentOnDevice: false);
-            Device.PullFileOrDirectory(DeviceApplication.PackageCacheDirExternal, hostTargetDirectory.Combine("External/cache"), failIfPathNotPresentOnDevice: false);
+            Device.PullFileOrDirectory(DeviceApplication.PackageCacheDirInternal, hostTargetDirectory.Combine("Internal/cache"), throwOnFailure: false);
+            Device.PullFileOrDirectory(DeviceApplication.PackageCacheDirExternal, hostTargetDirectory.Combine("External/cache"), throwOnFailure: false);
         }
 
         public override ApplicationStatus GetStatus()

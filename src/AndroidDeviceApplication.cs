@@ -146,7 +146,7 @@ namespace Pram.Platform.Android
 
         public string StatApk(bool throwOnFailure = false)
         {
-            return AndroidDevice.StatApk(ApplicationId.ToString(), throwOnFailure);
+            return AndroidDevice.StatApk(ApplicationId, throwOnFailure);
         }
 
         public string GetAbi()
