@@ -310,7 +310,7 @@ namespace Pram.Platform.Android
                     {
                         // For a file the parent of the target is created and the file is copied
                         // into it.
-                        Device.CreateDirectory(destinationDirInternal.Parent, ApplicationId);
+                        Device.CreateDirectory(destinationDirInternal, ApplicationId);
                         Device.CopyFile(sourcePathTmp, destinationDirInternal, ApplicationId);
                         Device.DeleteFile(sourcePathTmp);
                     }
