@@ -77,7 +77,16 @@ return PramExceptionHandler.Run(() =>
         case "run":
             using (var output = Console.OpenStandardOutput())
             using (var error = Console.OpenStandardError())
-                return Application().StartAttached(Timeout.Infinite, output, error, rest);
+            {
+                try
+                {
+                    return Application().StartAttached(Timeout.Infinite, output, error, rest);
+                }
+                catch (NotSupportedException)
+                {
+                    throw new PramException($"{args[0]} does not support attached starts");
+                }
+            }
         case "status":
             Console.WriteLine(Application().GetStatus());
             break;

@@ -141,7 +141,7 @@ namespace Pram.Platform.Android
         
         public void DeploySystemApk(NPath path, DeploymentSchemeHint hint)
         {
-            AndroidDevice.DeploySystemApk(ApplicationId, path, true, hint == DeploymentSchemeHint.ForceReinstall); 
+            AndroidDevice.DeploySystemApk(ApplicationId, path, true, hint == DeploymentSchemeHint.Retail); 
         }
 
         public string StatApk(bool throwOnFailure = false)
