@@ -19,6 +19,9 @@ namespace Pram.Platform.Android.Tests
             Environment.SetEnvironmentVariable("ANDROID_SERIAL", "serial-b");
             Assert.Equal(new[] { "serial-b", "emulator-5554" }, Provider.Detect().Select(e => e.ToString()));
             Assert.Equal("serial-b", Provider.GetDefault().ToString());
+
+            Environment.SetEnvironmentVariable("ANDROID_HOME", Temp("no-sdk").ToString());
+            Assert.Empty(Provider.Detect());
         }
 
         [Fact]

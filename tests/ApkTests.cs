@@ -39,7 +39,7 @@ namespace Pram.Platform.Android.Tests
         [Fact]
         public void StartsWithArgumentsThenKills()
         {
-            Device("phone");
+            var device = Device("phone");
             var controller = Controller("phone", new ApplicationId(Package));
             controller.Deploy(Apk(Temp("apk").Combine("app.apk"), Package), DeploymentSchemeHint.Default);
 
@@ -48,6 +48,9 @@ namespace Pram.Platform.Android.Tests
             var pulled = Temp("pull");
             controller.PullFile("cli-args", pulled.Combine("cli-args"));
             Assert.Equal(new[] { "one,two", "say \"hi\"" }, pulled.Combine("cli-args").ReadAllLines());
+            device.Combine($"storage/emulated/0/Android/data/{Package}/files/external.txt").WriteAllText("outside");
+            controller.PullFile("external.txt", pulled.Combine("external.txt"));
+            Assert.Equal("outside", pulled.Combine("external.txt").ReadAllText());
             controller.PullAllApplicationFiles(pulled.Combine("all"));
             Assert.True(pulled.Combine("all/Internal/files/cli-args").FileExists());
 

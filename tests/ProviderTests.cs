@@ -1,5 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using NiceIO;
+using Pram.Core;
 using Pram.Exceptions;
 using Pram.Platform.Android;
 using Xunit;
@@ -11,6 +15,18 @@ namespace Pram.Platform.Android.Tests
     public class ProviderTests
     {
         readonly AndroidProvider _provider = new AndroidProvider();
+
+        [Fact]
+        public void ProvidersAreFoundByTheirAliasNames()
+        {
+            var providers = typeof(AndroidProvider).Assembly.GetTypes()
+                .Select(t => (type: t, aliases: t.GetCustomAttribute<ProviderAliasNamesAttribute>()?.Names))
+                .Where(p => p.aliases != null)
+                .ToDictionary(p => p.aliases.Single(), p => (Provider)Activator.CreateInstance(p.type));
+            Assert.IsType<AndroidProvider>(providers["Android"]);
+            Assert.IsType<AndroidSystemProvider>(providers["AndroidSystem"]);
+            Assert.All(providers.Values, p => Assert.Contains("ANDROID_SERIAL", p.EnvironmentVariables.Select(e => e.Name)));
+        }
 
         [Theory]
         [InlineData("192.168.1.20", "192.168.1.20:5555")]
