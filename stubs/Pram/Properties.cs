@@ -8,8 +8,6 @@ namespace Pram
 {
     public record Property(string Key, string Value)
     {
-        public override string ToString() => $"{Key}: {Value}";
-
         public record EnvName(string Name) : Property("env.name", Name);
 
         public record CpuArchitecture(ArchitectureId Architecture) : Property("cpu.architecture", Architecture?.ToString());
