@@ -178,10 +178,8 @@ namespace NiceIO
         /// Makes destination mirror this folder's entries that pass sourceFilter. Entries that ignoreFilter names
         /// (given the source and destination path) are neither copied, deleted nor descended into.
         /// </summary>
-        public IEnumerable<SyncResult> SyncContents(NPath destination, Func<NPath, bool> SourceFilter = null, Func<NPath, NPath, bool> IgnoreFilter = null)
+        public IEnumerable<SyncResult> SyncContents(NPath destination, Func<NPath, bool> SourceFilter, Func<NPath, NPath, bool> IgnoreFilter)
         {
-            SourceFilter ??= _ => true;
-            IgnoreFilter ??= (_, _) => false;
             var results = new List<SyncResult>();
             destination.EnsureDirectoryExists();
             var kept = new HashSet<string>();
