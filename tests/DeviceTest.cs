@@ -1,9 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using NiceIO;
 using Pram.Core;
+using Pram.ProcessUtils;
 
 namespace Pram.Platform.Android.Tests
 {
@@ -41,15 +41,6 @@ namespace Pram.Platform.Android.Tests
             return root;
         }
 
-        protected static void Run(string executable, params string[] arguments)
-        {
-            var process = Process.Start(new ProcessStartInfo(executable, arguments) { RedirectStandardError = true });
-            var error = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            if (process.ExitCode != 0)
-                throw new Exception($"{executable} failed: {error}");
-        }
-
         /// <summary>
         /// An APK built by aapt from a manifest and one asset whose length is the version.
         /// </summary>
@@ -59,7 +50,7 @@ namespace Pram.Platform.Android.Tests
             var manifest = folder.Combine("AndroidManifest.xml").WriteAllText(
                 $"<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\" package=\"{package}\">\n<application/></manifest>\n");
             folder.Combine("assets/version.txt").WriteAllText(new string('v', version));
-            Run("aapt", "package", "-f", "-M", manifest.ToString(), "-A", folder.Combine("assets").ToString(), "-F", path.ToString());
+            PramShell.Execute(new PramShell.Command { Executable = "aapt", Arguments = new[] { "package", "-f", "-M", manifest.ToString(), "-A", folder.Combine("assets").ToString(), "-F", path.ToString() } }, PramShell.DefaultTimeout, true);
             return path;
         }
 

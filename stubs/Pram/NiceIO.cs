@@ -226,13 +226,15 @@ namespace NiceIO
 
         SyncResult SyncFileTo(NPath target)
         {
-            if (target.FileExists() && File.ReadAllBytes(ToString()).AsSpan().SequenceEqual(File.ReadAllBytes(target.ToString())))
+            if (target.Holds(File.ReadAllBytes(ToString())))
                 return new SyncResult(target, SyncAction.Nothing);
             Copy(target);
             return new SyncResult(target, SyncAction.Copied);
         }
 
         public IEnumerable<SyncResult> SyncFile(IEnumerable<NPath> targets) => targets.Select(SyncFileTo).ToArray();
+
+        internal bool Holds(byte[] content) => FileExists() && File.ReadAllBytes(ToString()).AsSpan().SequenceEqual(content);
     }
 
     public static class Extensions
@@ -270,7 +272,7 @@ namespace NiceIO
             using var stream = assembly.GetManifestResourceStream(resourceName) ?? throw new FileNotFoundException($"No resource '{resourceName}' in {assembly.GetName().Name}");
             using var content = new MemoryStream();
             stream.CopyTo(content);
-            if (path.FileExists() && File.ReadAllBytes(path.ToString()).AsSpan().SequenceEqual(content.ToArray()))
+            if (path.Holds(content.ToArray()))
                 return;
             path.EnsureParentDirectoryExists();
             File.WriteAllBytes(path.ToString(), content.ToArray());
