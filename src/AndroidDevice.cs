@@ -79,7 +79,7 @@ namespace Pram.Platform.Android
                     }
                 }
                 throw new PramException($"Failed to query the OS version of {environmentId}. {result?.Command} returned nothing for {4}");
-            });
+            }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
             Properties = new Lazy<string>(() => AdbShell("getprop").StdOut);
         }
@@ -153,7 +153,7 @@ namespace Pram.Platform.Android
                 if (!result.Success || InstallationFailures.Any(result.StdOut.Contains))
                 {
                     Log.Line("APK installation failed, will try force re-install", LogLevel.Minimal);
-                    UninstallApk(applicationId, true);
+                    UninstallApk(applicationId, false);
                     AdbShell(command, timeout, null, true);
                 }
             }
@@ -338,9 +338,19 @@ namespace Pram.Platform.Android
             {
                 return "";
             }
-            // Commas and quotes are escaped because am's --esa splits the array on unescaped
-            // commas. For example, the arguments ["a,b", "c"] become "a\,b,c".
-            return $" --esa cli-args \"{extraStrings.Select(arg => arg.Replace(",", "\\,").Replace("\"", "\\\"")).SeparateWithComma()}\"";
+            // Commas are escaped because am's --esa splits the array on unescaped commas, then
+            // what the device shell reads inside double quotes. For example, the arguments
+            // ["a,b", "c"] reach am as "a\,b,c".
+            return $" --esa cli-args \"{extraStrings.Select(arg => EscapeInDoubleQuotes(arg.Replace(",", "\\,"))).SeparateWithComma()}\"";
+        }
+
+        /// <summary>
+        /// Escapes what the device shell still expands inside double quotes: backslashes, double
+        /// quotes, dollar signs and backticks.
+        /// </summary>
+        internal static string EscapeInDoubleQuotes(string text)
+        {
+            return text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`");
         }
 
         /// <summary>
@@ -594,7 +604,7 @@ namespace Pram.Platform.Android
 
         public void WriteFile(NPath path, string text, ApplicationId runAs = null)
         {
-            AdbShell($"echo \"{text}\" > {path.InQuotes()}", runAs);
+            AdbShell($"echo \"{EscapeInDoubleQuotes(text)}\" > {path.InQuotes()}", runAs);
         }
 
         public void CreateDirectory(NPath path, ApplicationId runAs = null)

@@ -96,7 +96,7 @@ namespace Pram.Platform.Android
             do
             {
                 var processId = GetActivityProcessId();
-                if (string.IsNullOrEmpty(processId))
+                if (string.IsNullOrEmpty(processId) || processId == "0")
                     return;
 
                 ForceStop(PramShell.DefaultTimeout);

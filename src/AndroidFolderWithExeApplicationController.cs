@@ -155,9 +155,9 @@ namespace Pram.Platform.Android
 
         private string DeviceCommandLineFrom(string[] arguments)
         {
-            // Inner double quotes are escaped before each argument is quoted, so an argument with
-            // quotes or spaces still reaches the executable as one argument.
-            return $"{FullExecutablePath.InQuotes()} {arguments.Select(arg => arg.Replace("\"", "\\\"")).InQuotes().SeparateWithSpace()}";
+            // What the device shell expands inside double quotes is escaped before each argument is
+            // quoted, so an argument with quotes, spaces or dollar signs reaches the executable as it is.
+            return $"{FullExecutablePath.InQuotes()} {arguments.Select(AndroidDevice.EscapeInDoubleQuotes).InQuotes().SeparateWithSpace()}";
         }
 
         public override int StartAttached(Timeout waitTimeout, Stream appOutput, Stream appError, params string[] arguments)

@@ -99,9 +99,9 @@ namespace Pram.Platform.Android
                         }
                     }
 
-                    if (!additionalDeviceCommunicationErrors.Any(f => gradleResult.StdErr.Contains(f)))
+                    if (!AndroidDevice.CommunicationErrors.Concat(additionalDeviceCommunicationErrors).Any(f => gradleResult.StdErr.Contains(f)))
                     {
-                        // It's not an additional device communication error, so don't retry it
+                        // It's not a device communication error, so don't retry it
                         return gradleResult;
                     }
                     

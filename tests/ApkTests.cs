@@ -18,6 +18,7 @@ namespace Pram.Platform.Android.Tests
             var installed = device.Combine($"data/app/{Package}/base.apk");
             var data = device.Combine($"data/data/{Package}/files/kept");
 
+            device.Combine(".fail-next-install").WriteAllText("Failure [INSTALL_FAILED_INSUFFICIENT_STORAGE]");
             controller.Deploy(apk, DeploymentSchemeHint.Default);
             var firstInstall = installed.GetLastWriteTimeUtc();
             controller.Deploy(apk, DeploymentSchemeHint.Default);

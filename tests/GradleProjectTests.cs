@@ -69,6 +69,7 @@ namespace Pram.Platform.Android.Tests
         public void DeployGradlePutsTheShadowAssetsInTheApk()
         {
             var device = Device("phone");
+            device.Combine(".fail-next-install").WriteAllText("adb: error: failed to copy: Broken pipe");
             var project = Project("arm64-v8a", "app/src/main/assets");
             Controller("phone", new ApplicationId(Package)).Deploy(project, DeploymentSchemeHint.DeployGradle);
             Assert.Contains("assets/a.txt", Entries(device.Combine($"data/app/{Package}/base.apk")));
@@ -77,9 +78,12 @@ namespace Pram.Platform.Android.Tests
         [Fact]
         public void OnAndroid11ASingleShadowFileLandsInInternalStorage()
         {
-            var device = Device("phone", "[ro.build.version.release]: [11]");
+            var device = Device("phone", "[ro.build.version.release]: []");
             var project = Project("arm64-v8a", "app/src/main/assets/data/b.txt");
-            Controller("phone", new ApplicationId(Package)).Deploy(project, DeploymentSchemeHint.Default);
+            var controller = Controller("phone", new ApplicationId(Package));
+            Assert.Contains("Failed to query the OS version", Assert.Throws<PramException>(() => controller.Deploy(project, DeploymentSchemeHint.Default)).Message);
+            Device("phone", "[ro.build.version.release]: [11]");
+            controller.Deploy(project, DeploymentSchemeHint.Default);
             Assert.Equal("beta", device.Combine(Internal).Combine("assets/data/b.txt").ReadAllText());
         }
 
