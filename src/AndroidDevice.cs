@@ -391,16 +391,14 @@ namespace Pram.Platform.Android
             var pmCommand =
                 $"cmd package query-activities --components {applicationId} {"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER"} || echo cmd-error";
             var stopwatch = Stopwatch.StartNew();
-            // Despite its name, this flag is false only before the first pass. It skips the sleep
-            // on that first pass only.
-            var firstIteration = false;
+            var isRetry = false;
             do
             {
-                if (firstIteration)
+                if (isRetry)
                 {
                     System.Threading.Thread.Sleep(2000);
                 }
-                firstIteration = true;
+                isRetry = true;
                 var amCommand =
                     "am start " +
                     $"-n \"$({pmCommand})\" " + $"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(arguments);
@@ -573,8 +571,8 @@ namespace Pram.Platform.Android
         {
             // run-as executes the command as the app's user. An empty string is passed when no
             // runAs is given.
-            var asSU = runAs != null ? $"run-as {runAs}" : "";
-            var result = Execute(new[] {"shell", asSU, command}, timeout, throwOnFailure, appOutput, appError);
+            var runAsPrefix = runAs != null ? $"run-as {runAs}" : "";
+            var result = Execute(new[] {"shell", runAsPrefix, command}, timeout, throwOnFailure, appOutput, appError);
             // This error from the device is fatal regardless of throwOnFailure, because later
             // commands would fail the same way until the device reboots.
             if (result.StdErr.Contains("cmd: Can't find service"))
@@ -871,8 +869,8 @@ namespace Pram.Platform.Android
                 }
             }
             System.Threading.Thread.Sleep(500);
-            var secondResult = AndroidSdk.ADB.ExecuteNoThrow("-s", EnvironmentId.ToString(), "get-state");
-            return secondResult.StdOut.Trim() == "device";
+            var stateResult = AndroidSdk.ADB.ExecuteNoThrow("-s", EnvironmentId.ToString(), "get-state");
+            return stateResult.StdOut.Trim() == "device";
         }
 
         public PramShell.Result AdbRoot()
@@ -1007,7 +1005,7 @@ namespace Pram.Platform.Android
 
             // Still not connected, assume device has to go through an automatic disconnect.
             var automaticRebootTimeout = Timeout.FromSeconds(120);
-            var stopWatch2 = Stopwatch.StartNew();
+            var automaticReconnectStopWatch = Stopwatch.StartNew();
 
             do
             {
@@ -1018,7 +1016,7 @@ namespace Pram.Platform.Android
                 }
                 System.Threading.Thread.Sleep(Timeout.FromSeconds(5).Value);
             }
-            while (stopWatch2.Elapsed < automaticRebootTimeout.Value);
+            while (automaticReconnectStopWatch.Elapsed < automaticRebootTimeout.Value);
 
             throw new PramException("Unable to re-establish device communication after reboot");
         }

@@ -50,9 +50,9 @@ namespace Pram.Platform.Android
             {
                 // A missing hash file does not throw; it simply fails the comparison and forces a
                 // full redeploy.
-                var localSnapshotHash = Device.ReadFile(DeviceDeployStateHash, null, false);
+                var deviceSnapshotHash = Device.ReadFile(DeviceDeployStateHash, null, false);
 
-                if (snapshot.Hash() != localSnapshotHash)
+                if (snapshot.Hash() != deviceSnapshotHash)
                     return new FileDeployStateSnapshot();
             }
 
@@ -127,7 +127,7 @@ namespace Pram.Platform.Android
         {
             var timeout = PramShell.DefaultTimeout;
             var sw = Stopwatch.StartNew();
-            bool wasRunning = true;
+            bool isFirstAttempt = true;
 
             do
             {
@@ -141,8 +141,8 @@ namespace Pram.Platform.Android
                 }
 
                 // No pause before the first kill, and 100 ms between the retries that follow.
-                if (wasRunning)
-                    wasRunning = false;
+                if (isFirstAttempt)
+                    isFirstAttempt = false;
                 else
                     Thread.Sleep(100);
 
@@ -200,9 +200,9 @@ namespace Pram.Platform.Android
             var deviceFiles = deviceFileQueryResult.StdOut.Split("\n").Where(f => !string.IsNullOrEmpty(f)).Select(f => new NPath(f));
             // Files that deploy writes, plus the hash and exit code files, are left out so only
             // files the app made itself are pulled.
-            var extraFiles = GetDeviceDeploymentSnapshot().Files.Select(e => e.Key).Append(DeviceDeployStateHash).Append(LastExitCodePath);
+            var filesManagedByPram = GetDeviceDeploymentSnapshot().Files.Select(e => e.Key).Append(DeviceDeployStateHash).Append(LastExitCodePath);
 
-            var filesNotManagedByPram = deviceFiles.Except(extraFiles);
+            var filesNotManagedByPram = deviceFiles.Except(filesManagedByPram);
             foreach (var fileNotManagedByPram in filesNotManagedByPram)
             {
                 Device.PullFileOrDirectory(fileNotManagedByPram, hostTargetDirectory.Combine(fileNotManagedByPram.RelativeTo(DeployPath)), false);

@@ -73,7 +73,7 @@ namespace Pram.Platform.Android
 
         private PramShell.Result InvokeGradleInstallCommand(string installTarget, AndroidDevice device)
         {
-            var kAdditionalDeviceCommunicationMaxErrorInducedRetyrCount = 3;
+            var kAdditionalDeviceCommunicationMaxErrorInducedRetryCount = 3;
             var additionalDeviceCommunicationErrors = new []{ "DeviceException" };
             
             var sw = Stopwatch.StartNew();
@@ -82,7 +82,7 @@ namespace Pram.Platform.Android
             {
                 // Up to three attempts per pass, with passes repeated until the retry timeout;
                 // only device communication failures are retried.
-                for (var i = 0; i < kAdditionalDeviceCommunicationMaxErrorInducedRetyrCount; ++i)
+                for (var i = 0; i < kAdditionalDeviceCommunicationMaxErrorInducedRetryCount; ++i)
                 {
                     gradleResult = Execute(installTarget, device, false);
                     if (gradleResult.Success)

@@ -230,11 +230,11 @@ For any other application type, Pram will first check the internal files directo
             }
             else if (environmentIdDescriptor.Count(c => c == ':') == 1)
             {
-                var lastProblematicCommaIndex = environmentIdDescriptor.IndexOf(":", StringComparison.Ordinal);
-                if (lastProblematicCommaIndex > 1)
+                var colonIndex = environmentIdDescriptor.IndexOf(":", StringComparison.Ordinal);
+                if (colonIndex > 1)
                 {
-                    hostname = environmentIdDescriptor.Substring(0, lastProblematicCommaIndex);
-                    ushort.TryParse(environmentIdDescriptor.Substring(lastProblematicCommaIndex + 1), out port);
+                    hostname = environmentIdDescriptor.Substring(0, colonIndex);
+                    ushort.TryParse(environmentIdDescriptor.Substring(colonIndex + 1), out port);
                 }
             }
 

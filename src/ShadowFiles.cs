@@ -55,7 +55,7 @@ namespace Pram.Platform.Android
         /// <summary>
         /// Accepts paths relative to the apk, for example "jniLibs/arm64-v8a/x.so".
         /// </summary>
-        public static bool IsApkRelativeFileLibrary(NPath apkFolder) => apkFolder.IsSameAsOrChildOf("jniLibs");
+        public static bool IsApkRelativeFileLibrary(NPath apkRelativePath) => apkRelativePath.IsSameAsOrChildOf("jniLibs");
         
         static bool IsApkFolderLibraryFolder(NPath apkFolder) => apkFolder.FileName == "jniLibs";
 
