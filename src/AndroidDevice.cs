@@ -78,7 +78,7 @@ namespace Pram.Platform.Android
                         return result.StdOut;
                     }
                 }
-                throw new PramException($"Failed to query the OS version of {environmentId}. {result?.Command} returned nothing for {4}");
+                throw new PramException($"Failed to query the OS version of {environmentId}. {result?.Command} returned nothing for 4");
             }, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
             Properties = new Lazy<string>(() => AdbShell("getprop").StdOut);
@@ -255,7 +255,7 @@ namespace Pram.Platform.Android
             // Calls with throwOnFailure left at true, so a package that is still missing after a
             // reported success throws here instead of copying from an empty path.
             installDir = GetPackagePath(applicationId).ToNPath().Parent;
-            Log.Line($"Copying files to target directory", LogLevel.Normal);
+            Log.Line("Copying files to target directory", LogLevel.Normal);
             // cp -n does not overwrite, but targetDir was emptied earlier, so every file arrives
             // fresh.
             CopyDirectoryContents(installDir, targetDir);
@@ -361,10 +361,10 @@ namespace Pram.Platform.Android
         public void Start(ApplicationId applicationId, IEnumerable<string> extraStrings)
         {
             var pmCommand =
-                $"cmd package query-activities --components {applicationId} {"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER"} || echo cmd-error";
+                $"cmd package query-activities --components {applicationId} -a android.intent.action.MAIN -c android.intent.category.LAUNCHER || echo cmd-error";
             var amCommand =
                 "am start " +
-                $"-n \"$({pmCommand})\" " + $"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(extraStrings);
+                $"-n \"$({pmCommand})\" " + "-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(extraStrings);
             var result = AdbShell(amCommand, throwOnFailure: false);
             if (result.AnyOutputContains("Error") || result.AnyOutputContains("Exception occurred while executing"))
             {
@@ -372,7 +372,7 @@ namespace Pram.Platform.Android
                 // Go back to using an old fashion am with explicit main activity name
                 var mainActivity = PkgInfoMainActivity.Match(GetPackageInfo(applicationId)).Groups["activity"].Value;
                 var amActivityCommand =
-                    $"am start -n \"{mainActivity}\" " + $"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(extraStrings);
+                    $"am start -n \"{mainActivity}\" " + "-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(extraStrings);
                 result = AdbShell(amActivityCommand, throwOnFailure: false);
                 if (result.AnyOutputContains("Error") ||
                     result.AnyOutputContains("Exception occurred while executing"))
@@ -389,7 +389,7 @@ namespace Pram.Platform.Android
         public void TryStartUntilActivityIsAvailable(ApplicationId applicationId, Timeout timeout, IEnumerable<string> arguments)
         {
             var pmCommand =
-                $"cmd package query-activities --components {applicationId} {"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER"} || echo cmd-error";
+                $"cmd package query-activities --components {applicationId} -a android.intent.action.MAIN -c android.intent.category.LAUNCHER || echo cmd-error";
             var stopwatch = Stopwatch.StartNew();
             var isRetry = false;
             do
@@ -401,7 +401,7 @@ namespace Pram.Platform.Android
                 isRetry = true;
                 var amCommand =
                     "am start " +
-                    $"-n \"$({pmCommand})\" " + $"-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(arguments);
+                    $"-n \"$({pmCommand})\" " + "-a android.intent.action.MAIN -c android.intent.category.LAUNCHER" + ArgumentsToIntentExtraStringsArray(arguments);
                 var result = AdbShell(amCommand, throwOnFailure: false);
                 // This can happen in CI environment when intent comes up before package manager, try a bit
                 if (result.StdErr.Contains("Error: Activity not started, unable to resolve Intent"))
@@ -726,7 +726,7 @@ namespace Pram.Platform.Android
                 if (result.AnyOutputContains("failed to read copy response"))
                 {
                     // https://github.com/android/platform_packages_modules_Adb/commit/ee2601da3141ddc1608d74f243ae11b2361ed5e3
-                    Log.Line($"Failed pushing files to devices {EnvironmentId}, potentially due to connection issues. Retrying ({tryCount}/{3})", LogLevel.Minimal);
+                    Log.Line($"Failed pushing files to devices {EnvironmentId}, potentially due to connection issues. Retrying ({tryCount}/3)", LogLevel.Minimal);
                 }
                 else
                 {
@@ -784,7 +784,7 @@ namespace Pram.Platform.Android
                         // not produce log noise.
                         if (tryCount >= 1)
                         {
-                            Log.Line($"Device communication broken for {EnvironmentId}. Will attempt to reconnect ({tryCount}/{5})", LogLevel.Minimal);
+                            Log.Line($"Device communication broken for {EnvironmentId}. Will attempt to reconnect ({tryCount}/5)", LogLevel.Minimal);
                         }
                         if (MakeDeviceComeOnline())
                         {

@@ -82,7 +82,7 @@ namespace Pram.Platform.Android
 
             // When the pattern does not match, the group value is an empty string, which callers
             // read as "no process".
-            return ProcessStatePid.Match(state).Groups["pid"].Value ?? "";
+            return ProcessStatePid.Match(state).Groups["pid"].Value;
         }
 
         public void Kill()

@@ -127,7 +127,7 @@ namespace Pram.Platform.Android
             //When gradle fails to install an apk, we're forcing an uninstall and a reinstall if the application was already installed
             if (AndroidDevice.InstallationFailures.Any(f => gradleResult.StdErr.Contains(f)) && device.IsApkInstalled(applicationId))
             {
-                Log.Line($"Deploy failed, will try force re-install", LogLevel.Debug);
+                Log.Line("Deploy failed, will try force re-install", LogLevel.Debug);
                 device.UninstallApk(applicationId, true);
                 gradleResult = InvokeGradleInstallCommand(installTask, device);
             }

@@ -34,7 +34,7 @@ namespace Pram.Platform.Android
             // other id is treated as an installed package.
             return FolderWithExeApplicationId.TryParse(applicationId, out _)
                  ? new AndroidFolderWithExeApplicationController(environmentController, applicationId)
-                 : (ApplicationController) new AndroidApplicationController(environmentController, applicationId);
+                 : new AndroidApplicationController(environmentController, applicationId);
         }
 
         public override string Blurb => "Android provider. Supports APKs and Android Gradle Projects and Folder With Executable.";
@@ -130,11 +130,9 @@ For any other application type, Pram will first check the internal files directo
             if (defaultEnvironmentId != null)
                 yield return defaultEnvironmentId;
 
-            var result = AndroidSdk.ADB.ExecuteNoThrow("devices");
-            var stdOut = result.StdOut;
             // Splitting on both CR and LF leaves empty entries between them; those fail the
             // "device" suffix test and are skipped.
-            var lines = stdOut.Split(new[] {'\r', '\n'});
+            var lines = AndroidSdk.ADB.ExecuteNoThrow("devices").StdOut.Split(new[] {'\r', '\n'});
             foreach (var it in lines)
             {
                 var trimmedLine = it.Trim();
