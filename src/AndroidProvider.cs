@@ -210,7 +210,7 @@ For any other application type, Pram will first check the internal files directo
         {
             environmentIdDescriptor = base.CreateEnvironmentId(environmentIdDescriptor).ToString();
 
-            ushort port = 5555;
+            ushort port = AndroidDevice.DEFAULT_CONNECTION_PORT;
             string hostname = environmentIdDescriptor;
 
             // Bracketed form "[host]:port" keeps colons inside IPv6 addresses apart from the port
